@@ -39,15 +39,15 @@ public class ProgramTests : IDisposable
     }
 
     static T Field<T>(string name) => (T)typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    static object Call(string name) => typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+    static void Click(string text) => Field<ContextMenuStrip>("_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+
     // Main keeps its single-instance mutex owned by the UI thread: let it go, so that the next Main is a first launch again.
     static void RunMain()
     {
         Program.Main(new string[0]);
         using (var mutex = Mutex.OpenExisting("TalsaDex_BeautySoft_SingleInstance")) mutex.ReleaseMutex();
     }
-
-    static object Call(string name) => typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-    static void Click(string text) => Field<ContextMenuStrip>("_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
 
     static bool Wait(Func<bool> ok)
     {
