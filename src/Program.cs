@@ -77,6 +77,9 @@ namespace TalsaDex
                 {
                     // Fallback path jika dijalankan di mesin internal (XAMPP path)
                     phpPath = @"F:\xampp\php\php.exe";
+                }
+                if (!Directory.Exists(appDir))
+                {
                     appDir = @"F:\xampp\htdocs\talsadex";
                     publicDir = Path.Combine(appDir, "public");
                     serverFile = Path.Combine(appDir, "server.php");
@@ -174,21 +177,21 @@ namespace TalsaDex
                 if (File.Exists(edgePath))
                 {
                     string cmdArgs = $@"--app=""{url}"" --user-data-dir=""{cookieDir}"" --window-size=1400,900 --no-first-run --no-default-browser-check --disable-extensions --disable-component-update";
-                    Process browserProcess = Process.Start(edgePath, cmdArgs);
+                    Process.Start(edgePath, cmdArgs)?.Dispose();
                 }
                 else if (File.Exists(chromePath))
                 {
                     string cmdArgs = $@"--app=""{url}"" --user-data-dir=""{cookieDir}"" --window-size=1400,900 --no-first-run --no-default-browser-check --disable-extensions --disable-component-update";
-                    Process.Start(chromePath, cmdArgs);
+                    Process.Start(chromePath, cmdArgs)?.Dispose();
                 }
                 else
                 {
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
                 }
             }
             catch (Exception)
             {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
             }
         }
 
