@@ -296,8 +296,8 @@ namespace TalsaDex
                 if (!File.Exists(phpPath) && !File.Exists(@"F:\xampp\php\php.exe")) return false;
 
                 string appDir = Path.Combine(_baseDir, "app");
-                string dbFallback = @"F:\xampp\htdocs\talsadex";
-                if (!Directory.Exists(appDir) && !Directory.Exists(dbFallback)) return false;
+                string appFallback = @"F:\xampp\htdocs\talsadex";
+                if (!Directory.Exists(appDir) && !Directory.Exists(appFallback)) return false;
 
                 return true;
             }
