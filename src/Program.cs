@@ -127,10 +127,10 @@ namespace TalsaDex
         {
             try
             {
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create($"http://127.0.0.1:{_port}");
+                var req = System.Net.WebRequest.Create($"http://127.0.0.1:{_port}");
                 req.Timeout = 1200;
                 req.Method = "GET";
-                using (var response = (System.Net.HttpWebResponse)req.GetResponse())
+                using (var response = req.GetResponse())
                 {
                     return true;
                 }
